@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DrabeRio;
+
+public partial class App : Application
+{
+}
