@@ -30,7 +30,7 @@ public static class LuxVisualization
 
     public static IReadOnlyList<LuxBand> BuildBands(double maximumLux, double targetLux, LuxScaleMode mode)
     {
-        if (mode == LuxScaleMode.DynamicColourCharts && targetLux > 0)
+        if (mode == LuxScaleMode.TargetCompliance && targetLux > 0)
         {
             // Compliance bands break at 50, 75, 90, 110 and 125 percent of target; for a 500 lux
             // target that gives 250, 375, 450, 550 and 625.
