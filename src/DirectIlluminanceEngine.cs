@@ -40,19 +40,19 @@ public static class DirectIlluminanceEngine
             throw new ArgumentException("Receiver normal must not be zero.", nameof(receiverNormal));
         }
 
-        var towardLuminareX = -dx / distance;
-        var towardLuminareY = -dy / distance;
-        var towardLuminareZ = -dz / distance;
+        var towardLuminaireX = -dx / distance;
+        var towardLuminaireY = -dy / distance;
+        var towardLuminaireZ = -dz / distance;
         // The normal is divided by its length here, so it need not be a unit vector. Light from
         // behind the receiver plane counts as zero.
         var cosine = Math.Max(
             0,
-            (receiverNormal.X * towardLuminareX +
-             receiverNormal.Y * towardLuminareY +
-             receiverNormal.Z * towardLuminareZ) / normalLength);
+            (receiverNormal.X * towardLuminaireX +
+             receiverNormal.Y * towardLuminaireY +
+             receiverNormal.Z * towardLuminaireZ) / normalLength);
         // Inverse-square cosine law: 1000 cd at 2 m straight overhead with cosine 1 gives 250 lux.
-        var horizontalLux = candela * cosine / squared;
-        var maintainedLux = horizontalLux * maintenanceFactor;
+        var rawLux = candela * cosine / squared;
+        var maintainedLux = rawLux * maintenanceFactor;
         return new LuminaireContributionDiagnostics(
             string.IsNullOrWhiteSpace(luminaire.Tag) ? "(untagged)" : luminaire.Tag,
             string.IsNullOrWhiteSpace(luminaire.IesFile) ? photometry.SourcePath : luminaire.IesFile,
@@ -61,7 +61,7 @@ public static class DirectIlluminanceEngine
             gamma,
             candela,
             cosine,
-            horizontalLux,
+            rawLux,
             maintainedLux);
     }
 

@@ -35,7 +35,7 @@ public static class DxfParser
         var insertionUnits = ReadInsertionUnits(pairs);
         var scale = UnitScale(unitOption, insertionUnits, out var units);
         var raw = new List<RawSegment>();
-        var textEntities = 0;
+        var unsupportedEntities = 0;
         var inEntities = false;
 
         var index = 0;
@@ -72,7 +72,7 @@ public static class DxfParser
                 case "POLYLINE": index = AddLegacyPolyline(raw, pairs, entityStart, entityEnd); break;
                 case "CIRCLE": AddCircleOrArc(raw, pairs, entityStart, entityEnd, false); index = entityEnd; break;
                 case "ARC": AddCircleOrArc(raw, pairs, entityStart, entityEnd, true); index = entityEnd; break;
-                case "TEXT" or "INSERT" or "SPLINE" or "MTEXT" or "POINT" or "HATCH" or "SOLID": textEntities++; index = entityEnd; break;
+                case "TEXT" or "INSERT" or "SPLINE" or "MTEXT" or "POINT" or "HATCH" or "SOLID": unsupportedEntities++; index = entityEnd; break;
                 default: index = entityEnd; break;
             }
             // The limit is checked after each entity. A single entity can therefore push the count
@@ -100,7 +100,7 @@ public static class DxfParser
             (s.X2 - minX) * scale,
             (maxY - s.Y2) * scale,
             s.Layer)).ToArray();
-        return new CadDrawing(path, normalized, widthM, heightM, minX, minY, units, textEntities);
+        return new CadDrawing(path, normalized, widthM, heightM, minX, minY, units, unsupportedEntities);
     }
 
     private static int NextEntity(IReadOnlyList<Pair> pairs, int start)
@@ -128,13 +128,13 @@ public static class DxfParser
         {
             // Each code-10 pair starts a vertex. Its Y and bulge values are the 20 and 42 pairs
             // that come before the next code-10 pair. A vertex without a Y is dropped.
-            if (pairs[i].Code != 10 || !Double(pairs[i].Value, out var x)) continue;
+            if (pairs[i].Code != 10 || !TryParseDouble(pairs[i].Value, out var x)) continue;
             double? y = null;
             double bulge = 0;
             for (var j = i + 1; j < end && pairs[j].Code != 10; j++)
             {
-                if (pairs[j].Code == 20 && Double(pairs[j].Value, out var foundY)) y = foundY;
-                if (pairs[j].Code == 42 && Double(pairs[j].Value, out var foundBulge)) bulge = foundBulge;
+                if (pairs[j].Code == 20 && TryParseDouble(pairs[j].Value, out var foundY)) y = foundY;
+                if (pairs[j].Code == 42 && TryParseDouble(pairs[j].Value, out var foundBulge)) bulge = foundBulge;
             }
             if (y is not null) vertices.Add(new Vertex(x, y.Value, bulge));
         }
@@ -286,9 +286,9 @@ public static class DxfParser
     {
         // Only the first pair with the given code is used. If that value does not parse, the
         // method returns false and does not look at any later pair with the same code.
-        for (var i = start; i < end; i++) if (pairs[i].Code == code) return Double(pairs[i].Value, out value);
+        for (var i = start; i < end; i++) if (pairs[i].Code == code) return TryParseDouble(pairs[i].Value, out value);
         value = 0;
         return false;
     }
-    private static bool Double(string value, out double result) => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
+    private static bool TryParseDouble(string value, out double result) => double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
 }

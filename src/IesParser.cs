@@ -80,13 +80,13 @@ public static class IesParser
         Ensure(values.Length >= valueIndex + verticalCount * horizontalCount, "IES file ended before candela table.");
         // Candela values are stored by horizontal plane and then by vertical angle, matching the
         // file order, with the multiplier already applied.
-        var plane = new double[horizontalCount, verticalCount];
+        var candela = new double[horizontalCount, verticalCount];
         for (var h = 0; h < horizontalCount; h++)
         {
             for (var v = 0; v < verticalCount; v++)
             {
-                plane[h, v] = values[valueIndex++] * multiplier;
-                Ensure(double.IsFinite(plane[h, v]) && plane[h, v] >= 0,
+                candela[h, v] = values[valueIndex++] * multiplier;
+                Ensure(double.IsFinite(candela[h, v]) && candela[h, v] >= 0,
                     $"Invalid candela value at horizontal index {h}, vertical index {v}.");
             }
         }
@@ -115,7 +115,7 @@ public static class IesParser
             statedLumens,
             vertical,
             horizontal,
-            plane,
+            candela,
             photometricType,
             friendlyCatalog,
             Label(labels, "TEST", "Not stated"),

@@ -27,7 +27,7 @@ public static class LightingCalculator
             throw new InvalidOperationException("The calculation grid has no points inside the selected room and wall zone. Reduce the wall zone or grid spacing.");
         }
 
-        var directPoints = new List<LuxPoint>(grid.Length);
+        var points = new List<LuxPoint>(grid.Length);
         InterreflectionSolution? interreflection = null;
         if (input.CalculationMode == CalculationMode.DirectAndInterreflection)
         {
@@ -46,24 +46,24 @@ public static class LightingCalculator
             }
 
             var reflected = interreflection?.ReflectedIlluminance(x, y, input.WorkPlaneM, Vector3D.Up) ?? 0;
-            directPoints.Add(new LuxPoint(x, y, direct + reflected, direct, reflected));
+            points.Add(new LuxPoint(x, y, direct + reflected, direct, reflected));
         }
 
-        var average = directPoints.Average(p => p.Lux);
-        var minimum = directPoints.Min(p => p.Lux);
-        var maximum = directPoints.Max(p => p.Lux);
+        var average = points.Average(p => p.Lux);
+        var minimum = points.Min(p => p.Lux);
+        var maximum = points.Max(p => p.Lux);
         // A room with zero average light reports a uniformity of 0 instead of dividing by zero.
         var uniformity = average <= 0 ? 0 : minimum / average;
         // Photometries are deduplicated by source path, so files that share a path are listed
         // once.
         var photometries = luminaires.Select(l => ResolvePhotometry(l, photometry, photometryLibrary)).DistinctBy(p => p.SourcePath).ToArray();
-        return new LightingResult(input, photometry, luminaires, directPoints,
+        return new LightingResult(input, photometry, luminaires, points,
             average, minimum, maximum, uniformity, luminaires.Sum(l => ResolvePhotometry(l, photometry, photometryLibrary).Lumens) * input.MaintenanceFactor,
             average >= input.TargetLux, uniformity >= input.RequiredUniformity)
         {
             Photometries = photometries,
-            AverageDirectLux = directPoints.Average(p => p.DirectLux),
-            AverageReflectedLux = directPoints.Average(p => p.ReflectedLux),
+            AverageDirectLux = points.Average(p => p.DirectLux),
+            AverageReflectedLux = points.Average(p => p.ReflectedLux),
             Interreflection = interreflection?.Summary
         };
     }

@@ -34,15 +34,15 @@ public static class LuxVisualization
         {
             // Compliance bands break at 50, 75, 90, 110 and 125 percent of target; for a 500 lux
             // target that gives 250, 375, 450, 550 and 625.
-            var percentages = new[] { 0d, targetLux * 0.50, targetLux * 0.75, targetLux * 0.90, targetLux * 1.10, targetLux * 1.25 };
+            var limits = new[] { 0d, targetLux * 0.50, targetLux * 0.75, targetLux * 0.90, targetLux * 1.10, targetLux * 1.25 };
             return
             [
-                new(percentages[0], percentages[1], CompliancePalette[0]),
-                new(percentages[1], percentages[2], CompliancePalette[1]),
-                new(percentages[2], percentages[3], CompliancePalette[2]),
-                new(percentages[3], percentages[4], CompliancePalette[3]),
-                new(percentages[4], percentages[5], CompliancePalette[4]),
-                new(percentages[5], null, CompliancePalette[5])
+                new(limits[0], limits[1], CompliancePalette[0]),
+                new(limits[1], limits[2], CompliancePalette[1]),
+                new(limits[2], limits[3], CompliancePalette[2]),
+                new(limits[3], limits[4], CompliancePalette[3]),
+                new(limits[4], limits[5], CompliancePalette[4]),
+                new(limits[5], null, CompliancePalette[5])
             ];
         }
 
