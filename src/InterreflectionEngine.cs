@@ -51,7 +51,7 @@ internal static class InterreflectionEngine
                 if (cosA <= 0 || cosB <= 0)
                     continue;
                 // Point-to-point estimate between patch midpoints, so it can exceed the true
-                // factor for close neighbours, which the row scaling above limits.
+                // factor for close neighbours, which the row scaling below limits.
                 double value = cosA * cosB * a.Area * b.Area / (Math.PI * distance2);
                 form[i, j] = value;
                 form[j, i] = value; // reciprocity

@@ -385,13 +385,12 @@ public static class LightingCalculator
             for (int column = 0; column < columns; column++)
             {
                 double x = wallZone + (column + 0.5) * spacingX;
-                var point = (x, y);
                 // On irregular plans, points outside the polygon or nearer an edge than the wall
                 // zone are dropped, so the grid can come out empty.
-                if (input.Boundary.Count >= 3 && (!IsInsideBoundary(point.Item1, point.Item2, input.Boundary) ||
-                    (wallZone > 0 && DistanceToBoundary(point.Item1, point.Item2, input.Boundary) < wallZone - 1e-9)))
+                if (input.Boundary.Count >= 3 && (!IsInsideBoundary(x, y, input.Boundary) ||
+                    (wallZone > 0 && DistanceToBoundary(x, y, input.Boundary) < wallZone - 1e-9)))
                     continue;
-                yield return point;
+                yield return (x, y);
             }
         }
     }

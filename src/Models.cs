@@ -51,14 +51,14 @@ public sealed record RoomInput(
     /// </summary>
     public LuxScaleMode LuxScaleMode { get; init; } = LuxScaleMode.FixedLux50;
 
-    // Single-planning-height vs multi-plane maintained illuminance.
+    // Direct only, or direct plus diffuse interreflection.
     public CalculationMode CalculationMode { get; init; }
 
     // How luminaires are placed across the room.
     public ArrangementMode ArrangementMode { get; init; }
 
     // Minimum required uniformity ratio.
-    public double RequiredUniformity { get; init; } = 0.4;
+    public double RequiredUniformity { get; init; } = LightingCalculator.DefaultUniformityCriterion;
 
     // Engineering margin from computed average to maintained design target.
     public double DesignAllowancePercent { get; init; } = 3.0;
