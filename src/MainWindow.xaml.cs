@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using Path = System.Windows.Shapes.Path;
@@ -23,6 +24,8 @@ public partial class MainWindow : Window
     private (double X, double Y)? _dimensionStart;
     // Screen pixels per plan metre of the last drawn plan.
     private double _scale = 1;
+    // The last lux map, drawn again as it is while only the selection changes.
+    private (LightingResult Result, int Width, int Height, BitmapSource Bitmap)? _luxMap;
 
     public MainWindow()
     {
@@ -201,9 +204,12 @@ public partial class MainWindow : Window
         // The CAD plan lies behind the partly transparent lux map; its Y already runs down from the top.
         if (input.CadBackground is { } cad)
             AddLines(cad.Segments.Select(s => (new Point(s.X1 * _scale, s.Y1 * _scale), new Point(s.X2 * _scale, s.Y2 * _scale))), Brushes.DimGray, 1);
+        var (width, height) = ((int)PlanCanvas.Width, (int)PlanCanvas.Height);
+        if (_luxMap is not { } map || !ReferenceEquals(map.Result, result) || (map.Width, map.Height) != (width, height))
+            _luxMap = map = (result, width, height, LuxVisualization.CreateSmoothBitmap(result, width, height));
         PlanCanvas.Children.Add(new Image
         {
-            Source = LuxVisualization.CreateSmoothBitmap(result, (int)PlanCanvas.Width, (int)PlanCanvas.Height),
+            Source = map.Bitmap,
             Width = PlanCanvas.Width,
             Height = PlanCanvas.Height,
             Stretch = Stretch.Fill
